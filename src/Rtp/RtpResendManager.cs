@@ -42,7 +42,7 @@ namespace SymeZa.AirTunes.Server.Rtp
 		/// </summary>
 		public void AddMissingSequenceRange(RtpResendRange range)
 		{
-			for (ushort i=range.Location; i<range.Max; i++)
+			for (ushort i=range.Location; i!=range.Max; i++)
 			{				
 				if (!mPackets.ContainsKey(i)) {
 					mPackets.Add(i, new AFSRTPResendPacket(i));

@@ -32,13 +32,11 @@ namespace SymeZa.AirTunes.Server.Rtp
 		}
 
 		/// <summary>
-		/// True only when a is at least 32768 above b, for example a 65530 and b 5.
+		/// True when b is less than 32768 ahead of a, wrapping at 65536: 65530 is before 5, and 5
+		/// before 10.
 		/// </summary>
 		public static bool SeqNumLT(ushort a, ushort b)
 		{
-			if (a < b)
-				return false;
-
 			ushort diff = (ushort)(a - b);
 			return diff > ((1 << 15) - 1);
 		}

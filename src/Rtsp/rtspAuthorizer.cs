@@ -30,7 +30,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 				return false;
 			}
 
-			return IsAuthStringGood(authHeader);
+			return IsAuthStringGood(authHeader, request.Method, request.Uri);
 		}
 
 		public static Dictionary<string, string> GenerateUnauthorizedHeaders()
@@ -76,7 +76,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			return nonce.ToString();
 		}
 
-		public static bool IsAuthStringGood(string authString)
+		public static bool IsAuthStringGood(string authString, string method, string uri)
 		{
 			const string digestStart = "Digest ";
 
@@ -153,8 +153,8 @@ namespace SymeZa.AirTunes.Server.Rtsp
 
 			string strHash2 = string.Format(CultureInfo.InvariantCulture,
 				"{0}:{1}",
-				"OPTIONS",
-				"*"
+				method,
+				uri
 				);
 
 			string md5Hash1 = ComputeHash(strHash1);
