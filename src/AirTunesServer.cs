@@ -144,38 +144,33 @@ namespace SymeZa.AirTunes.Server
 			{
 				case 0x60:
 					ReceiveAudio(header, data);
-					break;
+					return;
 				case 0x56:
 					byte[] original = new byte[data.Length - 4];
 					Array.Copy(data, 4, original, 0, original.Length);
 					ReceiveAudio(new RtpHeader(original), original);
-					break;
+					return;
 				case 0x54:
 					RtpSyncHeader sync = RtpSyncHeader.PacketFromData(header, data);
 
-					if (sync == null)
+					if (sync != null)
 					{
-						Logger.Write("Dropped a sync packet of {0} bytes", data.Length);
-						break;
+						Logger.Write("Sync: timestamp {0}, now playing {1}.{2}, next timestamp {3}", sync.Timestamp, sync.NowPlaying.Integer, sync.NowPlaying.Fraction, sync.NextTimestamp);
+						return;
 					}
-
-					Logger.Write("Sync: timestamp {0}, now playing {1}.{2}, next timestamp {3}", sync.Timestamp, sync.NowPlaying.Integer, sync.NowPlaying.Fraction, sync.NextTimestamp);
 					break;
 				case 0x53:
 					RtpTimingPacket timing = RtpTimingPacket.PacketFromData(header, data);
 
-					if (timing == null)
+					if (timing != null)
 					{
-						Logger.Write("Dropped a timing packet of {0} bytes", data.Length);
-						break;
+						Logger.Write("Timing: reference {0}.{1}, received {2}.{3}, sent {4}.{5}", timing.ReferenceTime.Integer, timing.ReferenceTime.Fraction, timing.ReceivedTime.Integer, timing.ReceivedTime.Fraction, timing.SentTime.Integer, timing.SentTime.Fraction);
+						return;
 					}
-
-					Logger.Write("Timing: reference {0}.{1}, received {2}.{3}, sent {4}.{5}", timing.ReferenceTime.Integer, timing.ReferenceTime.Fraction, timing.ReceivedTime.Integer, timing.ReceivedTime.Fraction, timing.SentTime.Integer, timing.SentTime.Fraction);
-					break;
-				default:
-					Logger.Write("Dropped a packet of type 0x{0:X2}", header.PayloadType);
 					break;
 			}
+
+			Logger.Write("Dropped a packet of type 0x{0:X2}, {1} bytes", header.PayloadType, data.Length);
 		}
 
 		private void ReceiveAudio(RtpHeader header, byte[] data)
