@@ -2,18 +2,13 @@ using System;
 
 namespace SymeZa.AirTunes.Server.IPNetworking
 {
+	/// <summary>
+	/// Thrown by a wait once SignalClose was called.
+	/// </summary>
 	[Serializable]
 	public class SyncClosedException : Exception
 	{
 		public SyncClosedException()
-		{
-		}
-
-		public SyncClosedException(string message) : base(message)
-		{
-		}
-
-		public SyncClosedException(string message, Exception innerException) : base(message, innerException)
 		{
 		}
 	}
