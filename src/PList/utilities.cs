@@ -5,7 +5,7 @@ namespace SymeZa.AirTunes.Server.PList
 	internal static class Utilities
 	{
 		/// <summary>
-		/// Puts a tab before each line; the text's last line break stays its last character.
+		/// Puts a tab before each line and ends each with a line break; empty lines are left out.
 		/// </summary>
 		public static string IndentAllLines(string text)
 		{
