@@ -16,6 +16,8 @@ namespace SymeZa.AirTunes.Server.Rtsp
 
 		private static bool PasswordEnabled => Properties.PasswordEnabled;
 
+		private static HashSet<string> mIssuedNonces = new HashSet<string>();
+
 		public static bool IsRequestAuthorized(RtspRequest request)
 		{
 			if (!PasswordEnabled)
@@ -71,6 +73,11 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			for (int i = 0; i < nonceLength; i++)
 			{
 				nonce.Append(set[randomBytes[i] % set.Length]);
+			}
+
+			lock (mIssuedNonces)
+			{
+				mIssuedNonces.Add(nonce.ToString());
 			}
 
 			return nonce.ToString();
@@ -137,6 +144,15 @@ namespace SymeZa.AirTunes.Server.Rtsp
 				return false;
 			}
 
+			// Only a nonce that this server gave in a challenge is taken.
+			lock (mIssuedNonces)
+			{
+				if (!mIssuedNonces.Contains(keyValues["nonce"]))
+				{
+					return false;
+				}
+			}
+
 			// If we're here, we have what we need.
 
 			// Our formula is:
@@ -172,12 +188,12 @@ namespace SymeZa.AirTunes.Server.Rtsp
 
 			// Are the hashes the same?
 
-			return md5AllResult == keyValues["response"];
+			return string.Equals(md5AllResult, keyValues["response"], StringComparison.OrdinalIgnoreCase);
 		}
 
 		private static string ComputeHash(string str)
 		{
-			MD5 md5 = MD5.Create();
+			using MD5 md5 = MD5.Create();
 
 			byte[] strBytes = Encoding.UTF8.GetBytes(str);
 

@@ -31,11 +31,15 @@ namespace SymeZa.AirTunes.Server.Tests
 		[Fact]
 		public void DigestIsCheckedAgainstPasswordMethodAndUri()
 		{
-			string good = "Digest username=\"u\", realm=\"raop\", nonce=\"N\", uri=\"" + Uri + "\", response=\"" + Digest("u", "secret", "N", "ANNOUNCE", Uri) + "\"";
+			string nonce = RtspAuthorizer.GenerateUnauthorizedHeaders()["WWW-Authenticate"].Split('"')[3];
+			string response = Digest("u", "secret", nonce, "ANNOUNCE", Uri);
+			string good = "Digest username=\"u\", realm=\"raop\", nonce=\"" + nonce + "\", uri=\"" + Uri + "\", response=\"" + response + "\"";
 
 			Assert.True(RtspAuthorizer.IsAuthStringGood(good, "ANNOUNCE", Uri));
+			Assert.True(RtspAuthorizer.IsAuthStringGood(good.Replace(response, response.ToLowerInvariant()), "ANNOUNCE", Uri));
 			Assert.False(RtspAuthorizer.IsAuthStringGood(good, "OPTIONS", "*"));
-			Assert.False(RtspAuthorizer.IsAuthStringGood(good.Replace(Digest("u", "secret", "N", "ANNOUNCE", Uri), Digest("u", "wrong", "N", "ANNOUNCE", Uri)), "ANNOUNCE", Uri));
+			Assert.False(RtspAuthorizer.IsAuthStringGood(good.Replace(response, Digest("u", "wrong", nonce, "ANNOUNCE", Uri)), "ANNOUNCE", Uri));
+			Assert.False(RtspAuthorizer.IsAuthStringGood(good.Replace(nonce, "N").Replace(response, Digest("u", "secret", "N", "ANNOUNCE", Uri)), "ANNOUNCE", Uri));
 			Assert.False(RtspAuthorizer.IsAuthStringGood(good.Replace("Digest ", "Basic "), "ANNOUNCE", Uri));
 			Assert.False(RtspAuthorizer.IsAuthStringGood(good.Replace("nonce=", "once="), "ANNOUNCE", Uri));
 		}
