@@ -55,9 +55,9 @@ namespace SymeZa.AirTunes.Server.Rtp
 			List<ushort> sequencesToResend = new List<ushort>();
 			List<ushort> sequencesToRemove = new List<ushort>();
 
-			foreach (var ss in mPackets)
+			foreach (var entry in mPackets)
 			{
-				AFSRTPResendPacket packet = ss.Value;
+				AFSRTPResendPacket packet = entry.Value;
 				// Differences wrap modulo 65536, so current 3 and packet 65534 give curDiff 5.
 				ushort curDiff = (ushort)(mCurSeqNum - packet.SequenceNumber);
 				ushort lastResendDiff = (ushort)(mCurSeqNum - packet.LastResentSequenceNumber);
